@@ -74,7 +74,7 @@ namespace LorviVio
             foreach (var name in new[] { "Mail", "Calendar" })
             {
                 var b = new Button { Text = name, AutoSize = true };
-                b.Click += (s, e) => { if (view != null && view.CoreWebView2 != null) view.CoreWebView2.Navigate(new Uri(origin, "/" + name.ToLowerInvariant()).AbsoluteUri); };
+                b.Click += (s, e) => { if (view != null && view.CoreWebView2 != null) view.CoreWebView2.Navigate(new Uri(origin, "/apps/" + name.ToLowerInvariant()).AbsoluteUri); };
                 bar.Controls.Add(b);
             }
             var reload = new Button { Text = "Reload", AutoSize = true };
@@ -112,7 +112,8 @@ namespace LorviVio
             // Schemes other than http, https and mailto are dropped without a prompt.
             if (!Uri.TryCreate(value, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeMailto)) return;
             if (MessageBox.Show(this, "Open this link in your default application?\n\n" + uri.AbsoluteUri, "Open external link", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
+            // Mono on Linux does not hand addresses to the desktop's opener itself, so xdg-open is named.
+            try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + uri.AbsoluteUri + "\"") : new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
             catch (Exception) { status.Text = "The external application could not be opened."; }
         }
 

@@ -43,7 +43,8 @@ internal static class StoreServerLauncher
                 {
                     throw new InvalidDataException("The saved server address is invalid.");
                 }
-                var browserStart = new ProcessStartInfo(url.AbsoluteUri);
+                // Mono on Linux does not hand addresses to the desktop's opener itself, so xdg-open is named.
+                var browserStart = Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", url.AbsoluteUri) : new ProcessStartInfo(url.AbsoluteUri);
                 browserStart.UseShellExecute = true;
                 Process.Start(browserStart);
                 return;
