@@ -113,7 +113,7 @@ namespace LorviVio
             if (!Uri.TryCreate(value, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeMailto)) return;
             if (MessageBox.Show(this, "Open this link in your default application?\n\n" + uri.AbsoluteUri, "Open external link", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             // Mono on Linux does not hand addresses to the desktop's opener itself, so xdg-open is named.
-            try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + uri.AbsoluteUri + "\"") : new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
+            try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", uri.AbsoluteUri) : new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
             catch (Exception) { status.Text = "The external application could not be opened."; }
         }
 
