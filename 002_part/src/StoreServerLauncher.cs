@@ -28,10 +28,8 @@ internal static class StoreServerLauncher
                 return;
             }
 
-            var lines = File.ReadAllLines(Path.Combine(directory, "Open OneStop.url"));
-            for (var i = 0; i < lines.Length; i++)
+            foreach (var line in File.ReadAllLines(Path.Combine(directory, "Open OneStop.url")))
             {
-                var line = lines[i];
                 // The match ignores case, and only the first matching line is used because the
                 // loop always returns or throws on it.
                 if (!line.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))
